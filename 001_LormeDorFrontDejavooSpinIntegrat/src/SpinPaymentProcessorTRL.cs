@@ -75,7 +75,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
             {
                 // A missing order is turned into an exception so the handler below can show it to
                 // the cashier.
-                if (!orderId.TryGetOrderById(out IOrder order))
+                if (!RestoHelpers.TryGetOrderById(orderId, out IOrder order))
                 {
                     string message = "Order is null. Unable to return payment";
                     PluginContext.Log.Warn(message);
@@ -187,8 +187,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
 
             var response = await SpinClient.ExecuteTransactionAsync(tran.TerminalId, voidTransaction);
             responseTransaction = XmlSerializeHelper.DerializeResponseTransaction(response);
-            // The void flag selects the error handling for void responses.
-            SpinClient.CheckIsResponseContainsError(response, forVoidTran: true);
+            SpinClient.CheckIsResponseContainsError(response, true);
             TransactionDataHelper.CheckIfTransactionSucceeded(responseTransaction);
 
             // The cached record is removed only after every check passes, so a failed void leaves

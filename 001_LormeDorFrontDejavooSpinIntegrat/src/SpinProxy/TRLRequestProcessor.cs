@@ -298,8 +298,8 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                                     {
                                         try
                                         {
-                                            var paymentsSum = Math.Round(responseTransaction.GetDecimalValueFromExtData("Amount"), 2);
-                                            var tipsSum = Math.Round(responseTransaction.GetDecimalValueFromExtData("Tip"), 2);
+                                            var paymentsSum = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "Amount"), 2);
+                                            var tipsSum = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "Tip"), 2);
 
                                             PluginContext.Log.Info($"Tips sum =  {tipsSum}");
 

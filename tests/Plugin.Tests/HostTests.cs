@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using FrontHost;
+using LormeDor.Front.DejavooSpinIntegration;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Plugin.Tests
+{
+    public class HostTests
+    {
+        public static HostData Data() => Host.LoadData(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hostdata.json"));
+
+        public static Host NewHost(HostData data, StringWriter output, string answers = "")
+            => new Host(data, Path.Combine(Path.GetTempPath(), "PluginTests", Guid.NewGuid().ToString()), new StringReader(answers), output, TextWriter.Null);
+
+        [Fact]
+        public void PluginStartsInTheHost()
+        {
+            var host = NewHost(Data(), new StringWriter());
+
+            Assert.Equal(new[] { "Dejavoo Spin", "Dejavoo Spin Tips", "Dejavoo SpinTRL" }, host.PaymentSystems.Keys.OrderBy(k => k));
+            Assert.IsType<ChequeTaskProcessor>(Assert.Single(host.ChequeTaskProcessors));
+            Assert.Equal("Dejavoo Spin Tips", SpinIntegrationPlugin.TipsPaymentType.Name);
+        }
+
+        [Fact]
+        public void StartIsRefusedWithoutTipsPaymentType()
+        {
+            var data = Data();
+            data.PaymentTypes.RemoveAll(p => p.PaymentSystemKey == "Dejavoo Spin Tips");
+            data.DonationTypes.Clear();
+
+            Assert.Throws<InvalidOperationException>(() => NewHost(data, new StringWriter()));
+        }
+    }
+}
