@@ -97,14 +97,13 @@ namespace LormeDor.Front.DejavooSpinIntegration
         aprovedSum = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "TotalAmt"), 2);
         order = PluginContext.Operations.GetOrderById(order.Id);
 
-        // A partial approval is refused. The flag is set and an exception is thrown so the catch
-        // voids the approved amount. The bare exception has no "Transaction cancelled." text, so
-        // it goes to the status-polling branch below.
+        // A partial approval is refused. The flag is set and a cancellation is thrown so the catch
+        // voids the approved amount.
         if (responseTransaction.Reason == "PARTIAL%20APPROVAL")
         {
           wasExecutedTransaction = true;
           viewManager.ShowOkPopup("Partial Approval", "Aproved payment sum is less than the amount entered for the payment type.\nThe transaction will be canceled. Approval - $" + aprovedSum);
-          throw new Exception();
+          throw new Exception("Transaction cancelled. Partial approval");
         }
 
         PrintHelpers.FormChequeAdditionalInfo(order.Id, responseTransaction);
@@ -156,7 +155,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
               {
                 wasExecutedTransaction = true;
                 viewManager.ShowOkPopup("Partial Approval", "Aproved payment sum is less than the amount entered for the payment type.\nThe transaction will be canceled. Approval - $" + aprovedSum);
-                throw new Exception();
+                throw new Exception("Transaction cancelled. Partial approval");
               }
 
               PrintHelpers.FormChequeAdditionalInfo(order.Id, responseTransaction);

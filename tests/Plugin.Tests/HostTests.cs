@@ -13,8 +13,9 @@ namespace Plugin.Tests
     {
         public static HostData Data() => Host.LoadData(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hostdata.json"));
 
+        /// <summary>The host's output and the plug-in's log go to one writer; popups read the answers.</summary>
         public static Host NewHost(HostData data, StringWriter output, string answers = "")
-            => new Host(data, Path.Combine(Path.GetTempPath(), "PluginTests", Guid.NewGuid().ToString()), new StringReader(answers), output, TextWriter.Null);
+            => new Host(data, Path.Combine(Path.GetTempPath(), "PluginTests", Guid.NewGuid().ToString()), new StringReader(answers), output, output);
 
         [Fact]
         public void PluginStartsInTheHost()
@@ -33,7 +34,8 @@ namespace Plugin.Tests
             data.PaymentTypes.RemoveAll(p => p.PaymentSystemKey == "Dejavoo Spin Tips");
             data.DonationTypes.Clear();
 
-            Assert.Throws<InvalidOperationException>(() => NewHost(data, new StringWriter()));
+            var e = Assert.Throws<InvalidOperationException>(() => NewHost(data, new StringWriter()));
+            Assert.Contains("no elements", e.Message);
         }
     }
 }
