@@ -31,7 +31,7 @@ namespace TransactionRequestListener.Controllers
                     {
                         RegisterId = terminal.RegisterId,
                         AuthKey = terminal.AuthKey,
-                        Type = TRLrequestType.ListOfTransactions.ToString(),
+                        Type = TRLrequestType.RequestTransaction.ToString(),
                         Request = terminal.OrderType
                     };
 
@@ -59,7 +59,7 @@ namespace TransactionRequestListener.Controllers
                         RegisterId = terminal.RegisterId,
                         AuthKey = terminal.AuthKey,
                         CheckInvoiceStatus = terminal.CheckInvoiceStatus,
-                        Type = TRLrequestType.GetInvoiceData.ToString(),
+                        Type = TRLrequestType.InvoiceData.ToString(),
                         Request = new InvoiceDataRequest(request, new TerminalSettings(terminal.PaymentTypeName, terminal.TipsTypeName, terminal.TipsPaymentTypeName))
                     };
 
@@ -165,7 +165,7 @@ namespace TransactionRequestListener.Controllers
                 var req = new ModelTranDataReq()
                 {
                     RegisterId = terminal.RegisterId,
-                    Type = TRLrequestType.GetTransactionData.ToString(),
+                    Type = TRLrequestType.TransactionData.ToString(),
                     Request = new TransactionDataRequest(transactionData, new TerminalSettings(terminal.PaymentTypeName, terminal.TipsTypeName, terminal.TipsPaymentTypeName))
                 };
 
