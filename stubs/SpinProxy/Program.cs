@@ -21,6 +21,7 @@ namespace SpinProxy
                     case "--limit": options.CardLimit = decimal.Parse(value, CultureInfo.InvariantCulture); break;
                     case "--tip": options.Tip = decimal.Parse(value, CultureInfo.InvariantCulture); break;
                     case "--delay": options.SaleDelay = int.Parse(value); break;
+                    case "--pick": options.PickInvoice = int.Parse(value); break;
                     default: Console.Error.WriteLine($"Unknown option {args[i]}"); return;
                 }
             }

@@ -1,7 +1,7 @@
 // Stand-in for the SPIn proxy and the card terminal behind it. It answers the plug-in's terminal
 // status requests and XML transaction requests from its own state: the terminals it was started
-// with, each with an open batch of sales. The customer's card limit, the tip the customer enters
-// and the time the customer takes are start options.
+// with, each with an open batch of sales. The customer's card limit, the tip the customer enters,
+// the time the customer takes and the invoice the customer picks are start options.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,12 +18,14 @@ namespace SpinProxy
     public class Options
     {
         public int Port { get; set; } = 18090;
-        public List<string> Terminals { get; set; } = new List<string> { "T100" };
+        public List<string> Terminals { get; set; } = new List<string> { "T100", "T200", "T201" };
         /// <summary>What the customer's card approves at most; null: no limit.</summary>
         public decimal? CardLimit { get; set; }
         public decimal Tip { get; set; }
         /// <summary>Seconds the customer takes before a sale is answered.</summary>
         public int SaleDelay { get; set; }
+        /// <summary>The invoice the customer picks from a list; null: the first listed.</summary>
+        public int? PickInvoice { get; set; }
     }
 
     public class Sale
@@ -44,6 +46,11 @@ namespace SpinProxy
         private readonly Dictionary<string, Sale> sales = new Dictionary<string, Sale>();
         private readonly Dictionary<string, int> batchNumbers = new Dictionary<string, int>();
         private int lastTransNum;
+
+        public IReadOnlyList<Sale> Sales
+        {
+            get { lock (sync) return sales.Values.ToList(); }
+        }
 
         public SpinProxyServer(Options options, TextWriter log)
         {
@@ -110,6 +117,8 @@ namespace SpinProxy
             {
                 case "Sale": return AnswerSale(registerId, refId, Field("InvNum"), Money("Amount"));
                 case "Settle": return AnswerSettle(registerId, refId);
+                case "Select": return AnswerSelect(registerId, request.Element("InvoiceList"));
+                case "Pay": return AnswerPay(registerId, request.Element("InvoiceData"));
             }
             Sale sale;
             lock (sync)
@@ -168,6 +177,40 @@ namespace SpinProxy
             }
             var ext = $"TotalAmt={batch.Sum(s => s.Amount + s.Tip).ToString("0.00", Inv)},TipAmt={batch.Sum(s => s.Tip).ToString("0.00", Inv)},Count={batch.Count},BatchNum={batchNum}";
             return Response(refId, registerId, "0", "Approved", "Batch%20closed", "Settle", ext);
+        }
+
+        /// <summary>The customer picks an invoice from the list; an empty list is canceled.</summary>
+        private string AnswerSelect(string registerId, XElement invoiceList)
+        {
+            var ids = invoiceList.Elements("Invoice").Select(i => (int)i.Attribute("id")).ToList();
+            var answer = new XElement("response", new XElement("RegisterId", registerId));
+            if (ids.Count == 0)
+                answer.Add(new XElement("Message", "Canceled"));
+            else
+                answer.Add(new XElement("Message", "Selected"), new XElement("ID", ids.Contains(options.PickInvoice ?? -1) ? options.PickInvoice : ids[0]));
+            return answer.ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>Charges the invoice's unpaid amount (sent in cents) plus the customer's tip.</summary>
+        private string AnswerPay(string registerId, XElement invoice)
+        {
+            var sale = new Sale
+            {
+                RefId = Guid.NewGuid().ToString(),
+                RegisterId = registerId,
+                InvNum = (string)invoice.Attribute("id"),
+                Amount = ((int)invoice.Element("TotalAmount") - (int)invoice.Element("AmountPaid")) / 100m,
+                Tip = options.Tip,
+                AuthCode = new Random().Next(100000, 999999).ToString(Inv),
+                Done = true
+            };
+            lock (sync)
+            {
+                sale.TransNum = ++lastTransNum;
+                sale.BatchNum = BatchNumber(registerId);
+                sales[sale.RefId] = sale;
+            }
+            return SaleResponse(sale, "Sale");
         }
 
         private int BatchNumber(string registerId) => batchNumbers.TryGetValue(registerId, out var n) ? n : batchNumbers[registerId] = 1;

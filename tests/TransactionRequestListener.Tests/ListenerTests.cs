@@ -75,7 +75,7 @@ namespace TransactionRequestListener.Tests
             using var receiver = new Receiver();
             StartListener();
 
-            Assert.Equal(200, Post("RequestTransaction", "{\"RegisterId\":\"T100\",\"AuthKey\":\"AK9\",\"get_list\":true}"));
+            Assert.Equal(200, Post("RequestTransaction", "{\"RegisterId\":\"T200\",\"AuthKey\":\"AK9\",\"get_list\":true}"));
 
             var body = receiver.Next();
             Assert.StartsWith("/trl/update ", body);
@@ -85,7 +85,7 @@ namespace TransactionRequestListener.Tests
         }
 
         [Theory]
-        [InlineData("{\"RegisterId\":\"T100\",\"get_list\":false}")]
+        [InlineData("{\"RegisterId\":\"T200\",\"get_list\":false}")]
         [InlineData("{\"RegisterId\":\"T999\",\"get_list\":true}")]
         public void RequestTransactionIsOnlyLoggedOtherwise(string json)
         {
@@ -102,7 +102,7 @@ namespace TransactionRequestListener.Tests
             using var receiver = new Receiver();
             StartListener();
 
-            Assert.Equal(200, Post("InvoiceData", "{\"RegId\":\"T100\",\"RefId\":\"r1\",\"Status\":\"Ok\",\"Trans\":[{\"RefId\":\"t1\",\"Amount\":\"1000\",\"Tip\":\"0\"}]}"));
+            Assert.Equal(200, Post("InvoiceData", "{\"RegId\":\"T200\",\"RefId\":\"r1\",\"Status\":\"Ok\",\"Trans\":[{\"RefId\":\"t1\",\"Amount\":\"1000\",\"Tip\":\"0\"}]}"));
             Assert.Equal(400, Post("InvoiceData", "{\"RegId\":\"T999\",\"RefId\":\"r2\"}"));
 
             var body = receiver.Next();
@@ -118,7 +118,7 @@ namespace TransactionRequestListener.Tests
             using var receiver = new Receiver();
             StartListener();
 
-            Assert.Equal(202, Post("TransactionData", "{\"TPN\":\"T100\",\"Status\":\"Success\",\"N2\":\"Order Number\",\"V2\":\"5\",\"Amount\":1000}"));
+            Assert.Equal(202, Post("TransactionData", "{\"TPN\":\"T200\",\"Status\":\"Success\",\"N2\":\"Order Number\",\"V2\":\"5\",\"Amount\":1000}"));
 
             var body = receiver.Next();
             Assert.Contains("\"Type\":\"TransactionData\"", body);
@@ -127,10 +127,10 @@ namespace TransactionRequestListener.Tests
 
         [Theory]
         [InlineData("{\"TPN\":\"T999\",\"Status\":1,\"N1\":\"order number\",\"V1\":\"5\"}")]
-        [InlineData("{\"TPN\":\"T100\",\"Status\":2,\"N1\":\"order number\",\"V1\":\"5\"}")]
-        [InlineData("{\"TPN\":\"T100\",\"Status\":1,\"N1\":\"order number\",\"V1\":\"five\"}")]
-        [InlineData("{\"TPN\":\"T100\",\"Status\":1,\"N3\":\"order number\",\"V3\":\"0\"}")]
-        [InlineData("{\"TPN\":\"T100\",\"Status\":1,\"N1\":\"table\",\"V1\":\"5\"}")]
+        [InlineData("{\"TPN\":\"T200\",\"Status\":2,\"N1\":\"order number\",\"V1\":\"5\"}")]
+        [InlineData("{\"TPN\":\"T200\",\"Status\":1,\"N1\":\"order number\",\"V1\":\"five\"}")]
+        [InlineData("{\"TPN\":\"T200\",\"Status\":1,\"N3\":\"order number\",\"V3\":\"0\"}")]
+        [InlineData("{\"TPN\":\"T200\",\"Status\":1,\"N1\":\"table\",\"V1\":\"5\"}")]
         public void FilteredTransactionDataIsNotRelayed(string json)
         {
             using var receiver = new Receiver();
@@ -145,7 +145,7 @@ namespace TransactionRequestListener.Tests
         {
             StartListener();
             Assert.Equal(200, Get("Ping"));
-            Assert.Equal(200, Post("InvoiceData", "{\"RegId\":\"T100\",\"RefId\":\"missed\"}"));
+            Assert.Equal(200, Post("InvoiceData", "{\"RegId\":\"T200\",\"RefId\":\"missed\"}"));
             System.Threading.Thread.Sleep(1000);
             Assert.Contains("missed", File.ReadAllText(cacheFile));
 

@@ -56,6 +56,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         PluginContext.Log.Info("Request from TRL:\n" + JsonConvert.SerializeObject(content, Formatting.Indented));
 
                     await SpinIntegrationPlugin.InvoicesRequestProcessor.ProcessingRequestTransaction(content);
+                    return HttpStatusCode.OK;
                     }
                     else if (data.Contains($"{TRLrequestType.InvoiceData}</Type>"))
                     {
@@ -80,6 +81,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                     }
 
                         await SpinIntegrationPlugin.InvoicesRequestProcessor.ProcessingInvoiceDataRequest(content);
+                        return HttpStatusCode.OK;
                     }
                     else if (data.Contains($"{TRLrequestType.TransactionData}</Type>"))
                     {

@@ -99,7 +99,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.TRL
                 {
                     _webClient = new HttpClient() { BaseAddress = url };
                     // Path of the plugin's own Ping operation.
-                    var r = _webClient.GetAsync("/get/Ping").Result;
+                    var r = _webClient.GetAsync("/get/ping").Result;
                     var message = r.Content.ReadAsStringAsync().Result;
                     if (r == null || !r.IsSuccessStatusCode)
                     {
