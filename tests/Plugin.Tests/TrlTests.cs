@@ -75,6 +75,13 @@ namespace Plugin.Tests
             return host.Orders.Last();
         }
 
+        /// <summary>The terminal asks for the invoices (through the listener) and the stand-in charges the picked one.</summary>
+        private void Charge(string registerId)
+        {
+            Post(Listener + "RequestTransaction", $"{{\"RegisterId\":\"{registerId}\",\"AuthKey\":\"AK{registerId.Substring(1)}\",\"get_list\":true}}");
+            Assert.True(Wait(() => spin.Sales.Any()));
+        }
+
         /// <summary>The SPIn proxy reports what the terminal charged for the order.</summary>
         private string InvoiceData(string registerId, Order order, string status = "Ok")
         {
@@ -107,20 +114,18 @@ namespace Plugin.Tests
             Order("order table Soup 10");
             var delivery = Order("order delivery Pizza 12");
 
-            Post(Listener + "RequestTransaction", "{\"RegisterId\":\"T201\",\"AuthKey\":\"AK201\",\"get_list\":true}");
+            Charge("T201");
 
-            Assert.True(Wait(() => spin.Sales.Any()));
             Assert.Contains("<InvoiceList title=\"Delivery orders\" count=\"1\"><Invoice id=\"2\"", spinLog.ToString());
             Assert.Equal(delivery.Number.ToString(), spin.Sales.Single().InvNum);
         }
 
         [Fact]
-        public void InvoiceDataPaysAndClosesTheOrderThenReturnAndZReportUseItsTerminal()
+        public void InvoiceDataPaysAndClosesTheOrderAndZReportSettlesItsTerminal()
         {
             StartListener();
             var order = Order("order table Soup 10 Steak 20");
-            Post(Listener + "RequestTransaction", "{\"RegisterId\":\"T200\",\"AuthKey\":\"AK200\",\"get_list\":true}");
-            Assert.True(Wait(() => spin.Sales.Any()));
+            Charge("T200");
 
             Assert.Equal(200, Post(Listener + "InvoiceData", InvoiceData("T200", order)));
 
@@ -139,14 +144,13 @@ namespace Plugin.Tests
         {
             StartListener();
             var order = Order("order table Soup 30");
-            Post(Listener + "RequestTransaction", "{\"RegisterId\":\"T200\",\"AuthKey\":\"AK200\",\"get_list\":true}");
-            Assert.True(Wait(() => spin.Sales.Any()));
+            Charge("T200");
             Post(Listener + "InvoiceData", InvoiceData("T200", order));
             Assert.True(Wait(() => order.Status == OrderStatus.Closed));
 
             host.Execute($"return {order.Number}");
 
-            Assert.Contains($"<TransType>Void</TransType><AuthKey>AK200</AuthKey><RegisterId>T200</RegisterId><PaymentType>Credit</PaymentType><Amount>32</Amount>", spinLog.ToString());
+            Assert.Contains("<TransType>Void</TransType><AuthKey>AK200</AuthKey><RegisterId>T200</RegisterId><PaymentType>Credit</PaymentType><Amount>32</Amount>", spinLog.ToString());
             Assert.True(spin.Sales.Single().Voided);
         }
 
@@ -155,8 +159,7 @@ namespace Plugin.Tests
         {
             StartListener();
             var order = Order("order table Soup 30");
-            Post(Listener + "RequestTransaction", "{\"RegisterId\":\"T200\",\"AuthKey\":\"AK200\",\"get_list\":true}");
-            Assert.True(Wait(() => spin.Sales.Any()));
+            Charge("T200");
 
             Post(Listener + "InvoiceData", InvoiceData("T200", order, "Cancel"));
 
@@ -169,8 +172,7 @@ namespace Plugin.Tests
         {
             StartListener();
             var order = (DeliveryOrder)Order("order delivery Pizza 12");
-            Post(Listener + "RequestTransaction", "{\"RegisterId\":\"T201\",\"AuthKey\":\"AK201\",\"get_list\":true}");
-            Assert.True(Wait(() => spin.Sales.Any()));
+            Charge("T201");
 
             Post(Listener + "InvoiceData", InvoiceData("T201", order));
 
@@ -184,6 +186,9 @@ namespace Plugin.Tests
         public void TransactionDataPaysTheOrderByNumberAndItsReturnNeedsNoVoid()
         {
             StartListener();
+            // Settles what earlier tests left in the shared TRL cache.
+            host.Execute("session");
+            host.Execute("zreport");
             var order = Order("order table Pizza 12");
 
             Assert.Equal(202, Post(Listener + "TransactionData", TransactionData(order.Number.ToString(), DateTime.Now.AddMinutes(1))));
@@ -193,6 +198,10 @@ namespace Plugin.Tests
             host.Execute($"return {order.Number}");
             Assert.Empty(order.PaymentItems);
             Assert.DoesNotContain("<TransType>Void</TransType>", spinLog.ToString());
+            host.Execute("session");
+            host.Execute("zreport");
+            // The terminal's batch does not hold this payment, so the slip shows the cached 12 dollars against nothing.
+            Assert.Matches(@"Amount from cache\s+USD \$12\.0\r?\n", output.ToString());
         }
 
         [Theory]

@@ -102,7 +102,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
                                      TransactionId = transaction.Id, 
                                      OrderNumber = transaction.InvoiceNumber,
                                      OrderId = orderId,
-                                     Amount = (decimal)transaction.Amount,
+                                     Amount = (decimal)transaction.Amount / 100,
                                      LastFourPanDigits = transaction.CardNumber
                                  });
 

@@ -7,7 +7,7 @@ using TransactionRequestListener.Cache;
 
 namespace TransactionRequestListener.SPinClient
 {
-    /// <summary>Posts JSON to the plug-in's web endpoint. What is not delivered stays in the cache for CheckQueue.</summary>
+    /// <summary>Posts JSON to the plug-in's web endpoint. What is not delivered is kept in the cache for CheckQueue.</summary>
     public class SpinClient
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
@@ -18,13 +18,10 @@ namespace TransactionRequestListener.SPinClient
             this.url = url;
         }
 
-        /// <summary>Caches the object, then sends it without waiting for the answer.</summary>
+        /// <summary>Sends the object without waiting for the answer.</summary>
         public void SentToFrontPlugin(object obj, string path)
         {
-            var id = Guid.NewGuid();
-            var json = JsonConvert.SerializeObject(obj);
-            Spin.ObjectsToSendCache.Add(id, new ObjectToSend { TerminalURL = url, ObjectJson = json });
-            _ = SentToFrontPlugin(id, path, json);
+            _ = SentToFrontPlugin(Guid.NewGuid(), path, JsonConvert.SerializeObject(obj));
         }
 
         public async Task SentToFrontPlugin(Guid id, string path, string json)
@@ -33,18 +30,19 @@ namespace TransactionRequestListener.SPinClient
             try
             {
                 var response = await Http.PostAsync(target, new StringContent(json, Encoding.UTF8, "application/json"));
-                if (!response.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode)
                 {
-                    Spin.Write($"Not delivered ({id}) to {target}: {(int)response.StatusCode} {response.ReasonPhrase}");
+                    Spin.ObjectsToSendCache.Remove(id);
+                    Spin.Write($"Delivered ({id}) to {target}");
                     return;
                 }
-                Spin.ObjectsToSendCache.Remove(id);
-                Spin.Write($"Delivered ({id}) to {target}");
+                Spin.Write($"Not delivered ({id}) to {target}: {(int)response.StatusCode} {response.ReasonPhrase}");
             }
             catch (Exception e)
             {
                 Spin.Write($"Not delivered ({id}) to {target}: {e.Message}");
             }
+            Spin.ObjectsToSendCache.Add(id, new ObjectToSend { TerminalURL = url, ObjectJson = json });
         }
     }
 }
