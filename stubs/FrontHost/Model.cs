@@ -68,7 +68,7 @@ namespace FrontHost
         public IOrderType OrderType { get; set; }
         public DateTime OpenTime { get; set; } = DateTime.Now;
         public DateTime? CloseTime { get; set; }
-        public decimal ResultSum => Items.Cast<ProductItem>().Sum(i => i.ResultSum);
+        public decimal ResultSum => ProductItems.Sum(i => i.ResultSum);
         public decimal ProcessedPaymentsSum => Payments.Sum(p => p.Sum);
         public List<ProductItem> ProductItems { get; } = new List<ProductItem>();
         public IReadOnlyList<IOrderRootItem> Items => ProductItems;

@@ -113,7 +113,8 @@ namespace SpinProxy
             decimal Money(string name) => decimal.Parse(Field(name) ?? "0", Inv);
             var registerId = Field("RegisterId");
             var refId = Field("RefId");
-            switch (Field("TransType"))
+            var transType = Field("TransType");
+            switch (transType)
             {
                 case "Sale": return AnswerSale(registerId, refId, Field("InvNum"), Money("Amount"));
                 case "Settle": return AnswerSettle(registerId, refId);
@@ -127,17 +128,11 @@ namespace SpinProxy
                 return Response(refId, registerId, "1", "Not found", "", null, "");
             if (!sale.Done)
                 return Response(refId, registerId, "2", "Busy", "Terminal%20in%20use", null, "");
-            switch (Field("TransType"))
-            {
-                case "Void":
-                    sale.Voided = true;
-                    return SaleResponse(sale, "Void");
-                case "TipAdjust":
-                    sale.Tip += Money("Tip");
-                    return SaleResponse(sale, "TipAdjust");
-                default:
-                    return SaleResponse(sale, Field("TransType"));
-            }
+            if (transType == "Void")
+                sale.Voided = true;
+            else if (transType == "TipAdjust")
+                sale.Tip += Money("Tip");
+            return SaleResponse(sale, transType);
         }
 
         private string AnswerSale(string registerId, string refId, string invNum, decimal amount)
