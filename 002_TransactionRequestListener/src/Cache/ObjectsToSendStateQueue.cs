@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using TransactionRequestListener.SPinClient;
 
@@ -9,6 +10,8 @@ namespace TransactionRequestListener.Cache
     {
         private Queue<Guid> _queue { get; set; }
 
+        // Enqueue and CheckQueue run one at a time, so the queue is never replaced or read by two callers at once.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Enqueue(Guid id)
         {
             _queue.Enqueue(id);
@@ -19,6 +22,7 @@ namespace TransactionRequestListener.Cache
             CheckQueue();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void CheckQueue()
         {
             try

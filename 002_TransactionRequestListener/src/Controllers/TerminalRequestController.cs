@@ -105,6 +105,12 @@ namespace TransactionRequestListener.Controllers
             try
             {
                 var transactionData = JsonConvert.DeserializeObject<TransactionData>(request.ToString());
+                if(transactionData == null)
+                {
+                    Spin.Write("TransactionData will not be redirected to iikoFront - is not parsed");
+                    return StatusCode(200);
+                }
+
                 var terminal = Spin.Terminals.FirstOrDefault(t => t.RegisterId == transactionData.TPN);
                 if(terminal == null)
                     terminal = Spin.Terminals.FirstOrDefault(t => t.RegisterId == transactionData.TerminalId);
@@ -112,12 +118,6 @@ namespace TransactionRequestListener.Controllers
                 if(terminal == null)
                 {
                     Spin.Write("Can't find terminal in web.Config");
-                    return StatusCode(200);
-                }
-
-                if(transactionData == null)
-                {
-                    Spin.Write("TransactionData will not be redirected to iikoFront - is not parsed");
                     return StatusCode(200);
                 }
 
