@@ -36,10 +36,10 @@ namespace LormeDor.Front.DejavooSpinIntegration
                 return;
             }
 
-            // Throwing here happens inside the observer callback for any tip change while the
-            // order is still open.
+            // While the order is still open nothing is reported yet; tips added meanwhile are
+            // reported with the first change after it closes.
             if (order.Status != OrderStatus.Closed)
-                throw new Exception("Order is not closed");
+                return;
 
             decimal donationsSum = OrderHelper
                 .GetDonations(order.Id)

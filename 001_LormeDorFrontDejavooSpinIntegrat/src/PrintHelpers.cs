@@ -264,11 +264,11 @@ namespace LormeDor.Front.DejavooSpinIntegration
                 // invoice is logged even when no printer exists.
                 string refIds = invoiceData.Trans.First().RefId + "(" + invoiceData.Trans.First().InvNum + ")",
                        batchnums = invoiceData.Trans.First().BatchNum == null ? "" : invoiceData.Trans.First().BatchNum;
-                foreach (var trans in invoiceData.Trans)
+                foreach (var trans in invoiceData.Trans.Skip(1))
                 {
                     refIds = refIds + "|" + trans.RefId + "(" + trans.InvNum + ")";
                 }
-                foreach (var trans in invoiceData.Trans)
+                foreach (var trans in invoiceData.Trans.Skip(1))
                 {
                     batchnums = batchnums + "|" + trans.BatchNum;
                 }
@@ -433,8 +433,8 @@ namespace LormeDor.Front.DejavooSpinIntegration
         }
         /// <summary>
         /// Decodes %XX escapes. Each '%' is followed by two hex digits that stand for one byte,
-        /// decoded on its own as UTF-8. For "A%20B", removing '%' gives "A20B", the segment "20"
-        /// decodes to a space, and the result is "A B".
+        /// decoded on its own as UTF-8. For "A%20B", the escape "%20" decodes to a space, and the
+        /// result is "A B".
         /// </summary>
         private static string StringFromStringWithHex(string stringWithHex)
         {
@@ -442,15 +442,13 @@ namespace LormeDor.Front.DejavooSpinIntegration
             if (stringWithHex.Contains("%"))
             {
                 string[] stringsWithHex = stringWithHex.Split('%');
-                // All '%' signs are removed first. Decoding then replaces the bare two-digit text,
-                // and Replace changes every occurrence of that text in the string, not just the
-                // escaped one.
-                stringWithHex = stringWithHex.Replace("%", "");
-                foreach (var str in stringsWithHex)
+                // The text before the first '%' is not an escape. Decoding replaces each escape
+                // with its '%', so plain text with the same digits stays; the '%' signs left over
+                // are removed at the end.
+                foreach (var str in stringsWithHex.Skip(1))
                 {
                     // Segments shorter than two characters or not valid hex throw here and are
-                    // skipped, leaving their text as is. This always covers the part before the
-                    // first '%' when it is not hex.
+                    // skipped, leaving their text as is.
                     try
                     {
                         string hexString = str.Substring(0, 2);
@@ -465,10 +463,11 @@ namespace LormeDor.Front.DejavooSpinIntegration
                         // A single byte of 0x80 or above is not valid UTF-8 alone and decodes to
                         // the replacement character.
                         var decodedHex = System.Text.Encoding.UTF8.GetString(bytes);
-                        stringWithHex = stringWithHex.Replace(hexString, decodedHex);
+                        stringWithHex = stringWithHex.Replace("%" + hexString, decodedHex);
                     }
                     catch (Exception) { }
                 }
+                stringWithHex = stringWithHex.Replace("%", "");
             }
             return stringWithHex;
         }

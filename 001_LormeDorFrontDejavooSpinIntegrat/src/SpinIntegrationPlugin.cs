@@ -45,7 +45,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
       subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
 
       paymentProcessorTRL = SpinPaymentProcessorTRL.GetInstance();
-      subscriptions.Add(paymentProcessor);
+      subscriptions.Add(paymentProcessorTRL);
       subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(paymentProcessorTRL));
 
       paymentProcessorTips = SpinPaymentProcessorTips.GetInstance();
@@ -58,7 +58,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
       chequeProcessor = new ChequeTaskProcessor();
       subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(chequeProcessor));
 
-      PluginContext.Notifications.CafeSessionOpening.Subscribe(CafeSessionOpening);
+      subscriptions.Add(PluginContext.Notifications.CafeSessionOpening.Subscribe(CafeSessionOpening));
 
       PluginContext.Operations.CreateEditSession();
 

@@ -113,9 +113,10 @@ namespace LormeDor.Front.DejavooSpinIntegration
       }
       catch (Exception ex)
       {
-        // Only an explicit cancellation message skips status polling. Any other failure, such as a
-        // timeout, may have left the sale approved on the terminal.
-        if (ex.Message.Contains("Transaction cancelled."))
+        // A cancellation, or a failure after the terminal approved the sale, skips status polling
+        // and voids what was approved. Any other failure, such as a timeout, may have left the sale
+        // approved on the terminal.
+        if (ex.Message.Contains("Transaction cancelled.") || wasExecutedTransaction)
         {
           if (wasExecutedTransaction)
             VoidTransactionWhenError(order, viewManager, sumFromPayment, aprovedSum);
@@ -163,15 +164,15 @@ namespace LormeDor.Front.DejavooSpinIntegration
               PluginContext.Log.Info($"Order paid on terminal");
               AddTipToIikoOrder(order, operationService);
 
-              // Success ends polling. Any exception without the cancellation text falls through
-              // and is retried.
+              // Success ends polling. Any exception without the cancellation text that comes before
+              // the terminal confirms the sale falls through and is retried.
               break;
             }
             catch (Exception finalEx)
             {
               PluginContext.Log.Info($"Error: { finalEx.Message }");
 
-              if (finalEx.Message.Contains("Transaction cancelled."))
+              if (finalEx.Message.Contains("Transaction cancelled.") || wasExecutedTransaction)
               {
                 if (wasExecutedTransaction)
                   VoidTransactionWhenError(order, viewManager, sumFromPayment, aprovedSum);
@@ -340,7 +341,8 @@ namespace LormeDor.Front.DejavooSpinIntegration
 
       // Takes the first compatible donation type and its first payment type as the target for the
       // tip.
-      var donationType = PluginContext.Operations.GetDonationTypesCompatibleWith(order).FirstOrDefault();
+      var donationType = PluginContext.Operations.GetDonationTypesCompatibleWith(order).FirstOrDefault()
+                         ?? throw new Exception("Cannot find tips type compatible with the order");
       var donationPaymentType = donationType.PaymentTypes.FirstOrDefault();
 
       operationService.AddDonation(

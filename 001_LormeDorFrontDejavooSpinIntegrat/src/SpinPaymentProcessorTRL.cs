@@ -95,8 +95,8 @@ namespace LormeDor.Front.DejavooSpinIntegration
             }
             catch (Exception ex)
             {
-                // Every failure is shown through the view manager and not rethrown, so the return
-                // itself is not blocked.
+                // Every failure is logged, and the handler rethrows it as a failed payment action, so
+                // the return does not complete.
                 ExceptionHandler.Handle(ex, viewManager);
             }
 

@@ -2,6 +2,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
 {
     using System;
     using System.Collections.Generic;
+    using System.Configuration;
     using System.Threading.Tasks;
     using Resto.Front.Api;
     using Resto.Front.Api.Data.Orders;
@@ -26,6 +27,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
         private readonly SpinClient spinClient;
         private readonly PaidTransactionCache paidTransCache;
         private OrderChangesObserver orderChangesObserver;
+        private readonly HashSet<Guid> observedOrders = new HashSet<Guid>();
 
         private SpinPaymentProcessorTips()
         {
@@ -94,10 +96,13 @@ namespace LormeDor.Front.DejavooSpinIntegration
             responseTransaction = new ResponseTransaction();
 
             // Pay takes no card payment itself; it only starts watching the order so that a later
-            // change in the tips sum triggers the tip adjustment.
+            // change in the tips sum triggers the tip adjustment. An order already watched keeps its
+            // one observer, so a tips change is adjusted once.
+            if (!observedOrders.Add(order.Id))
+                return;
             PluginContext.Log.Info($"Subscribe to order '{order.Number}' changes");
             orderChangesObserver = new OrderChangesObserver(order.Id);
-            // The subscription is kept so Dispose can end it; each call to Pay adds one more
+            // The subscription is kept so Dispose can end it; each watched order adds one more
             // subscription and one more handler.
             subscriptions.Add(PluginContext.Notifications.OrderChanged.Subscribe(orderChangesObserver));
             orderChangesObserver.TipsSumChanged += ExecuteTipPayment;
@@ -137,15 +142,18 @@ namespace LormeDor.Front.DejavooSpinIntegration
         #endregion //Dispose
 
         /// <summary>
-        /// Retries once a second until the stored payment record for the order exists and the tip
-        /// is sent; any other error stops the loop and is reported.
+        /// Retries once a second, up to transactionStatusAttemptsNumber attempts, until the stored
+        /// payment record for the order exists and the tip is sent; any other error, or the last
+        /// attempt, stops the loop and is reported.
         /// </summary>
         private void ExecuteTipPayment(Guid orderId, decimal tipsAmount)
         {
+            requestTransaction = new Transaction();
+            responseTransaction = new ResponseTransaction();
+            int attempts = 0,
+                attemptsLimit = int.Parse(ConfigurationManager.AppSettings["transactionStatusAttemptsNumber"]);
             try
             {
-                // The loop has no limit: if the record never appears, or its file stays locked,
-                // this handler keeps waiting and never returns.
                 while (true)
                 {
                     try
@@ -156,7 +164,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
 
                         // The record may be written only after the order closes, so a missing
                         // record here means "not yet", not failure.
-                        PaidTransaction tran = paidTransCache.GetTransactionAsync(order.Id).Result;
+                        PaidTransaction tran = paidTransCache.GetTransactionAsync(order.Id).GetAwaiter().GetResult();
                         if (tran == null)
                         {
                             throw new Exception("Transaction not found.");
@@ -187,8 +195,9 @@ namespace LormeDor.Front.DejavooSpinIntegration
                         // Only the missing-record message and a file-sharing lock on the cache
                         // count as temporary and lead to a retry; matching is by message text, so
                         // changing either message text stops the retry.
-                        if (ex.Message != "Transaction not found."
-                            && !ex.Message.Contains("process cannot access the file"))
+                        if ((ex.Message != "Transaction not found."
+                             && !ex.Message.Contains("process cannot access the file"))
+                            || ++attempts >= attemptsLimit)
                         {
                             throw ex;
                         }
@@ -199,8 +208,8 @@ namespace LormeDor.Front.DejavooSpinIntegration
             }
             catch (Exception ex)
             {
-                // The cheque prints whatever request and response were last stored, which can
-                // belong to an earlier step when the failure came before a tip request was sent.
+                // The request and response were reset at the start, so a failure before a tip
+                // request was sent prints them empty.
                 PrintHelpers.PrintExceptionCheque(requestTransaction, responseTransaction);
                 PluginContext.Log.Error("Error raised while adding tip to closed order");
                 ExceptionHandler.HandleTipToClosedOrder(ex);

@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using FrontHost;
+using LormeDor.Front.DejavooSpinIntegration;
+using LormeDor.Front.DejavooSpinIntegration.SpinApi;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using SpinProxy;
 using Xunit;
@@ -18,11 +22,11 @@ namespace Plugin.Tests
         private readonly StringWriter output = new StringWriter();
         private SpinProxyServer spin;
 
-        private Host Start(Options options, string answers = "")
+        private Host Start(Options options, string answers = "", HostData data = null)
         {
             spin = new SpinProxyServer(options, TextWriter.Synchronized(spinLog));
             spin.Start();
-            return HostTests.NewHost(HostTests.Data(), output, answers);
+            return HostTests.NewHost(data ?? HostTests.Data(), output, answers);
         }
 
         public void Dispose() => spin?.Dispose();
@@ -54,6 +58,25 @@ namespace Plugin.Tests
             Assert.Contains("[popup] Partial Approval", output.ToString());
             Assert.Contains("<TransType>Void</TransType>", spinLog.ToString());
             Assert.Contains("<Amount>20.00</Amount>", spinLog.ToString());
+        }
+
+        [Fact]
+        public void SaleWithATipThatNoTipsTypeTakesIsVoided()
+        {
+            var data = HostTests.Data();
+            data.DonationTypes.Clear();
+            var order = Run(Start(new Options { Tip = 2 }, data: data), "order table Soup 30", "pay 1 30 Dejavoo Spin");
+
+            Assert.Empty(order.PaymentItems);
+            Assert.Contains("<TransType>Void</TransType>", spinLog.ToString());
+            Assert.Contains("<Amount>32.00</Amount>", spinLog.ToString());
+            Assert.Contains("Payment failed: Cannot find tips type compatible with the order", output.ToString());
+        }
+
+        [Fact]
+        public void ExtDataValueIsReadByItsWholeKey()
+        {
+            Assert.Equal(2.00m, TransactionDataHelper.GetDecimalValueFromData("TipAmt=1.50,Tip=2.00", "Tip"));
         }
 
         [Fact]
@@ -127,6 +150,34 @@ namespace Plugin.Tests
             Assert.Contains("<TransType>TipAdjust</TransType>", spinLog.ToString());
             Assert.Contains("<Tip>3.00</Tip>", spinLog.ToString());
             Assert.Contains("Tip added", output.ToString());
+        }
+
+        [Fact]
+        public void TipOnAnOrderWithoutCardSaleIsReportedAfterTheRetries()
+        {
+            var host = Start(new Options());
+            Run(host, "order table Soup 30", "pay 1 30 Cash");
+
+            Assert.True(Task.Run(() => host.Execute("tip 1 3")).Wait(TimeSpan.FromSeconds(30)));
+            Assert.Contains("Error raised while adding tip. Please delete last added tip and try again. Error: Transaction not found.", output.ToString());
+            Assert.DoesNotContain("<TransType>TipAdjust</TransType>", spinLog.ToString());
+        }
+
+        [Fact]
+        public void TipsAddedWhileTheOrderIsOpenAreReportedOnceItCloses()
+        {
+            var host = HostTests.NewHost(HostTests.Data(), output);
+            var order = Run(host, "order table Soup 30");
+            var observer = new OrderChangesObserver(order.Id);
+            var reported = new List<decimal>();
+            observer.TipsSumChanged += (id, tips) => reported.Add(tips);
+
+            host.AddDonation(null, order, host.GetDonationTypesCompatibleWith(order).First(), SpinIntegrationPlugin.TipsPaymentType, sum: 3m);
+            observer.OnNext(new EntityChangedEventArgs<IOrder>(order));
+            Run(host, "pay 1 30 Cash");
+            observer.OnNext(new EntityChangedEventArgs<IOrder>(order));
+
+            Assert.Equal(new[] { 3m }, reported);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using FrontHost;
@@ -11,7 +13,13 @@ namespace Plugin.Tests
 {
     public class HostTests
     {
-        public static HostData Data() => Host.LoadData(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hostdata.json"));
+        /// <summary>The host's data, where the only user PIN is the one in the plug-in's settings.</summary>
+        public static HostData Data()
+        {
+            var data = Host.LoadData(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hostdata.json"));
+            data.Pins = new List<string> { ConfigurationManager.AppSettings["iikoUserPin"] };
+            return data;
+        }
 
         /// <summary>The host's output and the plug-in's log go to one writer; popups read the answers.</summary>
         public static Host NewHost(HostData data, StringWriter output, string answers = "")

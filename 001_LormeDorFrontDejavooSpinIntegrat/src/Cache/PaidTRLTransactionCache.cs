@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using LormeDor.Front.DejavooSpinIntegration.SpinApi.Models;
 using Newtonsoft.Json;
@@ -38,6 +39,11 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         private readonly string cacheFilePath;
 
         /// <summary>
+        /// Lets one add or remove at a time read, change and rewrite the file.
+        /// </summary>
+        private static readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// Prevents a default instance of the <see cref="PaidTRLTransactionCache"/> class from being created.
         /// </summary>
         private PaidTRLTransactionCache()
@@ -60,23 +66,31 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
 
         public async Task AddTransactionAsync(ResponseTransaction transaction, Guid orderId, string authKey)
         {
-            var transactions = await this.GetTransactionsFromFileAsync();
-            transactions.Add(new PaidTRLTransaction
-                                 {
-                                     TerminalId = transaction.TerminalId,
-                                     AuthKey = authKey,
-                                     TransactionId = transaction.Id,
-                                     OrderNumber = transaction.InvoiceNumber,
-                                     OrderId = orderId,
-                                     Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "TotalAmt"),
-                                     LastFourPanDigits = SpinApi.TransactionDataHelper.GetStringValueFromData(transaction.AdditionalData, "AcntLast4")
-                                 });
-
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await this.GetTransactionsFromFileAsync();
+                transactions.Add(new PaidTRLTransaction
+                                     {
+                                         TerminalId = transaction.TerminalId,
+                                         AuthKey = authKey,
+                                         TransactionId = transaction.Id,
+                                         OrderNumber = transaction.InvoiceNumber,
+                                         OrderId = orderId,
+                                         Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "TotalAmt"),
+                                         LastFourPanDigits = SpinApi.TransactionDataHelper.GetStringValueFromData(transaction.AdditionalData, "AcntLast4")
+                                     });
+
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -94,25 +108,33 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         /// </returns>
         public async Task AddTransactionAsync(TransactionData transaction, Guid orderId)
         {
-            var transactions = await GetTransactionsFromFileAsync();
-            transactions.Add(new PaidTRLTransaction
-                                 {
-                                     TerminalId = transaction.TerminalId, 
-                                     AuthKey = TRLrequestType.TransactionData.ToString(), 
-                                     TransactionId = transaction.Id, 
-                                     OrderNumber = transaction.InvoiceNumber,
-                                     OrderId = orderId,
-                                     Amount = (decimal)transaction.Amount / 100,
-                                     LastFourPanDigits = transaction.CardNumber
-                                 });
-
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            // Same non-truncating write as the other adds; it is only correct while the serialized
-            // list grows.
-            using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await GetTransactionsFromFileAsync();
+                transactions.Add(new PaidTRLTransaction
+                                     {
+                                         TerminalId = transaction.TerminalId, 
+                                         AuthKey = TRLrequestType.TransactionData.ToString(), 
+                                         TransactionId = transaction.Id, 
+                                         OrderNumber = transaction.InvoiceNumber,
+                                         OrderId = orderId,
+                                         Amount = (decimal)transaction.Amount / 100,
+                                         LastFourPanDigits = transaction.CardNumber
+                                     });
+
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                // Same non-truncating write as the other adds; it is only correct while the serialized
+                // list grows.
+                using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -136,23 +158,31 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         /// </returns>
         public async Task AddTransactionAsync(TransactionModel transaction, Guid orderId, string terminalId, string authKey)
         {
-            var transactions = await GetTransactionsFromFileAsync();
-            transactions.Add(new PaidTRLTransaction
-                                 {
-                                     TerminalId = terminalId, 
-                                     AuthKey = authKey, 
-                                     TransactionId = transaction.RefId, 
-                                     OrderNumber = transaction.InvNum,
-                                     OrderId = orderId,
-                                     Amount = decimal.Parse(transaction.Amount) / 100,
-                                     LastFourPanDigits = string.Empty
-                                 });
-
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await GetTransactionsFromFileAsync();
+                transactions.Add(new PaidTRLTransaction
+                                     {
+                                         TerminalId = terminalId, 
+                                         AuthKey = authKey, 
+                                         TransactionId = transaction.RefId, 
+                                         OrderNumber = transaction.InvNum,
+                                         OrderId = orderId,
+                                         Amount = decimal.Parse(transaction.Amount) / 100,
+                                         LastFourPanDigits = string.Empty
+                                     });
+
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -170,15 +200,23 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         /// </returns>
         public async Task RemoveTransactionAsync(ResponseTransaction transaction, Guid orderId)
         {
-            var transactions = await GetTransactionsFromFileAsync();
-            var transactionForRemove = transactions.Find(t => t.TransactionId == transaction.Id && t.OrderId == orderId);
-            transactions.Remove(transactionForRemove);
-            
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            using (var cacheFileStream = File.Create(this.cacheFilePath))
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await GetTransactionsFromFileAsync();
+                var transactionForRemove = transactions.Find(t => t.TransactionId == transaction.Id && t.OrderId == orderId);
+                transactions.Remove(transactionForRemove);
+            
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                using (var cacheFileStream = File.Create(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -279,7 +317,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         {
             try
             {
-                var oldFiles = Directory.GetFiles(PluginContext.Integration.GetDataStorageDirectoryPath());
+                // Only this cache's archived files ("<cache file>_<date>...") are looked at; the
+                // live cache files of both caches stay.
+                var oldFiles = Directory.GetFiles(PluginContext.Integration.GetDataStorageDirectoryPath(), Path.GetFileName(this.cacheFilePath) + "_*");
                 foreach (var oldFile in oldFiles)
                 {
                     try

@@ -4,6 +4,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
 
     using LormeDor.Front.DejavooSpinIntegration.SpinApi.Models;
@@ -51,6 +52,11 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         private static bool isBusy;
 
         /// <summary>
+        /// Lets one add or remove at a time read, change and rewrite the file.
+        /// </summary>
+        private static readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// Prevents a default instance of the <see cref="PaidTransactionCache"/> class from being created.
         /// </summary>
         private PaidTransactionCache()
@@ -85,26 +91,33 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         /// </returns>
         public async Task AddTransactionAsync(ResponseTransaction transaction, Guid orderId)
         {
-            // The read goes through the busy flag, but the write below does not, so two adds can
-            // interleave between read and write.
-            var transactions = await GetTransactionsFromFileAsync();
-            transactions.Add(new PaidTransaction
-                                 {
-                                     TransactionId = transaction.Id, 
-                                     OrderNumber = transaction.InvoiceNumber,
-                                     OrderId = orderId,
-                                     Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "Amount"),
-                                     LastFourPanDigits = SpinApi.TransactionDataHelper.GetStringValueFromData(transaction.AdditionalData, "AcntLast4")
-            });
-
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            // OpenWrite does not truncate, so if the new JSON is shorter than the file, old bytes
-            // remain after it; an add makes the list longer, so this holds only while nothing
-            // shrinks it.
-            using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+            // The write lock is held from the read to the write, so two adds cannot interleave.
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await GetTransactionsFromFileAsync();
+                transactions.Add(new PaidTransaction
+                                     {
+                                         TransactionId = transaction.Id, 
+                                         OrderNumber = transaction.InvoiceNumber,
+                                         OrderId = orderId,
+                                         Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "Amount"),
+                                         LastFourPanDigits = SpinApi.TransactionDataHelper.GetStringValueFromData(transaction.AdditionalData, "AcntLast4")
+                });
+
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                // OpenWrite does not truncate, so if the new JSON is shorter than the file, old bytes
+                // remain after it; an add makes the list longer, so this holds only while nothing
+                // shrinks it.
+                using (var cacheFileStream = File.OpenWrite(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -122,18 +135,26 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         /// </returns>
         public async Task RemoveTransactionAsync(ResponseTransaction transaction, Guid orderId)
         {
-            var transactions = await GetTransactionsFromFileAsync();
-            var transactionForRemove = transactions.Find(t => t.TransactionId == transaction.Id && t.OrderId == orderId);
-            // When no match is found, Find returns null and Remove(null) just returns false,
-            // leaving the list unchanged.
-            transactions.Remove(transactionForRemove);
-            
-            var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
-            // File.Create truncates, which is needed here because the list can shrink.
-            using (var cacheFileStream = File.Create(this.cacheFilePath))
+            await writeLock.WaitAsync();
+            try
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(contentString);
-                await cacheFileStream.WriteAsync(data, 0, data.Length);
+                var transactions = await GetTransactionsFromFileAsync();
+                var transactionForRemove = transactions.Find(t => t.TransactionId == transaction.Id && t.OrderId == orderId);
+                // When no match is found, Find returns null and Remove(null) just returns false,
+                // leaving the list unchanged.
+                transactions.Remove(transactionForRemove);
+                
+                var contentString = JsonConvert.SerializeObject(transactions, Formatting.Indented);
+                // File.Create truncates, which is needed here because the list can shrink.
+                using (var cacheFileStream = File.Create(this.cacheFilePath))
+                {
+                    var data = System.Text.Encoding.UTF8.GetBytes(contentString);
+                    await cacheFileStream.WriteAsync(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                writeLock.Release();
             }
         }
 
@@ -222,9 +243,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
         {
             try
             {
-                // Scans the whole data directory, so it also removes other files older than five
-                // days, including the live cache files of both caches.
-                var oldFiles = Directory.GetFiles(PluginContext.Integration.GetDataStorageDirectoryPath());
+                // Only this cache's archived files ("<cache file>_<date>...") are looked at; the
+                // live cache files of both caches stay.
+                var oldFiles = Directory.GetFiles(PluginContext.Integration.GetDataStorageDirectoryPath(), Path.GetFileName(this.cacheFilePath) + "_*");
                 foreach (var oldFile in oldFiles)
                 {
                     try
@@ -267,26 +288,32 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
 
             isBusy = true;
 
-            if (File.Exists(this.cacheFilePath))
+            // The flag is cleared however the read ends, so a failed read does not block later calls.
+            try
             {
-                string contentString;
-                using (var cacheFileStream = File.OpenText(this.cacheFilePath))
+                if (File.Exists(this.cacheFilePath))
                 {
-                    contentString = await cacheFileStream.ReadToEndAsync();
+                    string contentString;
+                    using (var cacheFileStream = File.OpenText(this.cacheFilePath))
+                    {
+                        contentString = await cacheFileStream.ReadToEndAsync();
+                    }
+
+                    var transactions = JsonConvert.DeserializeObject<List<PaidTransaction>>(contentString);
+                    // An empty file deserializes to null, which becomes an empty list.
+                    return transactions ?? new List<PaidTransaction>();
                 }
 
-                var transactions = JsonConvert.DeserializeObject<List<PaidTransaction>>(contentString);
-                isBusy = false;
-                // An empty file deserializes to null, which becomes an empty list.
-                return transactions ?? new List<PaidTransaction>();
+                // Creates an empty file so later OpenWrite calls find it; disposing the stream
+                // releases the handle before writing.
+                using (File.Create(this.cacheFilePath))
+                {
+                    return new List<PaidTransaction>();
+                }
             }
-
-            // Creates an empty file so later OpenWrite calls find it; disposing the stream
-            // releases the handle before writing.
-            using (File.Create(this.cacheFilePath))
+            finally
             {
                 isBusy = false;
-                return new List<PaidTransaction>();
             }
         }
     }

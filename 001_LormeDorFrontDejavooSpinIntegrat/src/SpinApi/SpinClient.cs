@@ -326,16 +326,16 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
         }
 
         /// <summary>
-        /// Decodes %XX escapes one byte at a time, for example "a%20b" becomes "a b". Chunks that
-        /// fail to parse are left as they are, with the % signs already removed.
+        /// Decodes %XX escapes one byte at a time, for example "a%20b" becomes "a b". The text before
+        /// the first % is not decoded. Chunks that fail to parse are left as they are, with the %
+        /// signs removed.
         /// </summary>
         private static string StringFromStringWithHex(string stringWithHex)
         {
             if (stringWithHex.Contains("%"))
             {
                 var arr = stringWithHex.Split('%');
-                stringWithHex = stringWithHex.Replace("%", "");
-                foreach (var s in arr)
+                foreach (var s in arr.Skip(1))
                 {
                     try
                     {
@@ -351,11 +351,12 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
 
                         var res = bytes.Select(value => Convert.ToByte(value, 16)).ToArray();
                         string newStr = Encoding.UTF8.GetString(res);
-                        stringWithHex = stringWithHex.Replace(str, newStr);
+                        stringWithHex = stringWithHex.Replace("%" + str, newStr);
                     }
                     catch (Exception)
                     { }
                 }
+                stringWithHex = stringWithHex.Replace("%", "");
             }
 
             return stringWithHex;

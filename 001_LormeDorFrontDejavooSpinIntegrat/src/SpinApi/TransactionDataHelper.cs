@@ -51,9 +51,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
         {
             try
             {
-                // Expects "Key=Value,Key=Value" data. The first entry containing the key wins, so
-                // "Tip" also matches an entry such as "TipAmount=1".
-                return data.Split(',').First(d => d.Contains(parameter)).Replace(parameter + "=", "").Trim();
+                // Expects "Key=Value,Key=Value" data. The entry must start with the whole key, so
+                // "Tip" does not match an entry such as "TipAmount=1".
+                return data.Split(',').First(d => d.Trim().StartsWith(parameter + "=")).Replace(parameter + "=", "").Trim();
             }
             catch (Exception e)
             {

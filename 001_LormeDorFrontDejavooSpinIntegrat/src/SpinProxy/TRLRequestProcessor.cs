@@ -24,6 +24,8 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
     {
         readonly int sleepTime = int.Parse(ConfigurationManager.AppSettings["transactionStatusSleepTime"]);
 
+        readonly string iikoUserPin = ConfigurationManager.AppSettings["iikoUserPin"];
+
         readonly PaidTRLTransactionCache paidTransCache = PaidTRLTransactionCache.GetInstance();
 
         public TRLRequestProcessor()
@@ -93,6 +95,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
         public async Task ProcessingInvoiceDataRequest(ModelInDataReq requestFromSpin)
         {
             var errorMessage = string.Empty;
+            // Kept across the retries below, so that a retry does not add the transactions or their payment again.
+            var transactionsAdded = false;
+            decimal sum = 0;
             do
             {
                 var needToPayOrder = false;
@@ -105,14 +110,14 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
 
                     PluginContext.Log.Info($"TRL, try payd order {order.Number} ({order.OrderType.Name})");
 
-                    var credentials = PluginContext.Operations.AuthenticateByPin("12344321");
+                    var credentials = PluginContext.Operations.AuthenticateByPin(iikoUserPin);
 
                     var paymentType = PluginContext.Operations.GetPaymentTypes().First(p => p.Name == requestFromSpin.Request.TerminalAdditionalSettings.PaymentTypeName);
 
-                    decimal sum = 0;
-
                     foreach (var transaction in requestFromSpin.Request.InvoiceData.Trans)
                     {
+                        if (transactionsAdded)
+                            break;
                         do
                         {
                             try
@@ -178,6 +183,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         }
                         while (errorMessage.Contains("One or more objects used in edit session are already in use"));
                     }
+                    transactionsAdded = true;
 
                     if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder && sum > 0)
                     {
@@ -212,6 +218,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                     {
                         PluginContext.Log.Info("Payment not added - sum is 0");
                     }
+                    sum = 0;
 
                     order = PluginContext.Operations.GetOrderById(Guid.Parse(requestFromSpin.Request.InvoiceData.RefId));
 
@@ -252,6 +259,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
         public async Task ProcessingInvoiceDataRequestWhithStatusRequest(ModelInDataReq requestFromSpin)
         {
             var errorMessage = string.Empty;
+            // Kept across the retries below, so that a retry does not add the transactions or their payment again.
+            var transactionsAdded = false;
+            decimal sum = 0;
             do
             {
                 var needToPayOrder = false;
@@ -264,14 +274,14 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
 
                     PluginContext.Log.Info($"TRL, try payd order {order.Number} ({order.OrderType.Name})");
 
-                    var credentials = PluginContext.Operations.AuthenticateByPin("12344321");
+                    var credentials = PluginContext.Operations.AuthenticateByPin(iikoUserPin);
 
                     var paymentType = PluginContext.Operations.GetPaymentTypes().First(p => p.Name == requestFromSpin.Request.TerminalAdditionalSettings.PaymentTypeName);
 
-                    decimal sum = 0;
-
                     foreach (var transaction in requestFromSpin.Request.InvoiceData.Trans)
                     {
+                        if (transactionsAdded)
+                            break;
                         try
                         {
                             errorMessage = string.Empty;
@@ -379,6 +389,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                             }
                         }
                     }
+                    transactionsAdded = true;
 
                     if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder && sum > 0)
                     {
@@ -413,6 +424,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                     {
                         PluginContext.Log.Info("Payment not added - sum is 0");
                     }
+                    sum = 0;
 
                     order = PluginContext.Operations.GetOrderById(Guid.Parse(requestFromSpin.Request.InvoiceData.RefId));
 
@@ -454,6 +466,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
         {
             var errorMessage = string.Empty;
             var orderNumber = 0;
+            // Kept across the retries below, so that a retry does not add the transaction or its payment again.
+            var transactionAdded = false;
+            decimal sum = 0;
             do
             {
                 var transaction = new TransactionData();
@@ -533,18 +548,19 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
 
                     PluginContext.Log.Info($"TRL, try payd order {order.Number} ({order.OrderType.Name})");
 
-                    var credentials = PluginContext.Operations.AuthenticateByPin("12344321");
+                    var credentials = PluginContext.Operations.AuthenticateByPin(iikoUserPin);
 
                     var paymentType = PluginContext.Operations.GetPaymentTypes().First(p => p.Name == requestFromSAN.Request.TerminalAdditionalSettings.PaymentTypeName);
 
                     var needToPayOrder = false;
-                    
-                    decimal sum = 0;
 
                     do
                     {
                         try
                         {
+                            if (transactionAdded)
+                                break;
+
                             var paymentsSum = (decimal)(transaction.Amount) / 100;
                             var tipsSum = (decimal)(transaction.TipAmount) / 100;
 
@@ -611,6 +627,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         }
                     }
                     while (errorMessage.Contains("One or more objects used in edit session are already in use"));
+                    transactionAdded = true;
 
                     if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder && sum > 0)
                     {
@@ -647,6 +664,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                     {
                         PluginContext.Log.Info("Payment not added - sum is 0");
                     }
+                    sum = 0;
 
                     order = PluginContext.Operations.GetOrderById(order.Id);
 

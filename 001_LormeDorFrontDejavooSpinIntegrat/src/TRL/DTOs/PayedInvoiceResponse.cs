@@ -22,7 +22,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.TRL.DTOs
         [XmlElement(ElementName = "Message")]
         public string Message { get; set; }
         [XmlElement(ElementName = "AuthCode")]
-        public int AuthCode { get; set; }
+        public string AuthCode { get; set; }
         [XmlElement(ElementName = "PNRef")]
         public int PNRef { get; set; }
         [XmlElement(ElementName = "PaymentType")]
