@@ -130,7 +130,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             // no sale is posted to an offline terminal.
             this.CheckIsTerminalOnline();
 
-            PluginContext.Log.Info($"Execute invoiceDataModel");
+            PluginContext.Log.Info($"Execute transaction");
             // The AuthKey element is masked before logging so the authorization key never appears
             // in the log.
             PluginContext.Log.Info($"Transaction request. '{MaskAuthKey(serializeTransaction)}'");
@@ -158,7 +158,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
 
             CheckIsTerminalOnline(terminalId);
 
-            PluginContext.Log.Info($"Execute invoiceDataModel");
+            PluginContext.Log.Info($"Execute transaction");
             PluginContext.Log.Info($"Transaction request. '{MaskAuthKey(serializeTransaction)}'");
 
             var response = await webClientTRL.PostAsync(ConfigurationManager.AppSettings["transactionUri"], content);
@@ -267,7 +267,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             // busy terminal.
             if (responseContent.IndexOf(terminalBusyError, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                PluginContext.Log.Warn($"PayedInvoiceResponse content: {responseContent}");
+                PluginContext.Log.Warn($"Response content: {responseContent}");
                 throw new TransactionException($"Make sure banking terminal is online. Error: {terminalBusyError}");
             }
 
@@ -275,7 +275,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             // word, counts as a failure.
             if (responseContent.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                PluginContext.Log.Warn($"PayedInvoiceResponse content: {responseContent}");
+                PluginContext.Log.Warn($"Response content: {responseContent}");
 
                 // Expects XML with a response element holding Message, ResultCode and RespMSG; if
                 // any of them is missing, a NullReferenceException is thrown instead.
@@ -290,13 +290,13 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             var terminalBusyError = "Busy";
             if (responseContent.IndexOf(terminalBusyError, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                PluginContext.Log.Warn($"PayedInvoiceResponse content: {responseContent}");
+                PluginContext.Log.Warn($"Response content: {responseContent}");
                 throw new TransactionException($"Make sure banking terminal is online. Error: {terminalBusyError}");
             }
 
             if (responseContent.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                PluginContext.Log.Warn($"PayedInvoiceResponse content: {responseContent}");
+                PluginContext.Log.Warn($"Response content: {responseContent}");
 
                 var error = GetErrorFromTransactionResponse(responseContent, true);
 

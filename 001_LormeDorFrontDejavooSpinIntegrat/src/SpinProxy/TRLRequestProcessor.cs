@@ -232,7 +232,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         editSession.SetDeliveryDelivered(order as Resto.Front.Api.Data.Orders.IDeliveryOrder);
                         editSession.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(), order as Resto.Front.Api.Data.Orders.IDeliveryOrder);
                         PluginContext.Operations.SubmitChanges(credentials, editSession);
-                        PluginContext.Log.Info("Order responseTransaction changed to delivered");
+                        PluginContext.Log.Info("Order status changed to delivered");
                         order = PluginContext.Operations.GetOrderById(Guid.Parse(requestFromSpin.Request.InvoiceData.RefId));
                     }
 
@@ -438,7 +438,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         editSession.SetDeliveryDelivered(order as Resto.Front.Api.Data.Orders.IDeliveryOrder);
                         editSession.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(), order as Resto.Front.Api.Data.Orders.IDeliveryOrder);
                         PluginContext.Operations.SubmitChanges(credentials, editSession);
-                        PluginContext.Log.Info("Order responseTransaction changed to delivered");
+                        PluginContext.Log.Info("Order status changed to delivered");
                         order = PluginContext.Operations.GetOrderById(Guid.Parse(requestFromSpin.Request.InvoiceData.RefId));
                     }
 
