@@ -38,9 +38,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             this.terminalStatusUri = ConfigurationManager.AppSettings["terminalStatusUri"];
 
             // The setting is in seconds, so a value of "30" gives a 30 second HttpClient timeout.
-            var timeOutms = TimeSpan.FromSeconds(double.Parse(ConfigurationManager.AppSettings["requestsTimeOut"]));
-            PluginContext.Log.Info($"SpinClient timeOut - {timeOutms}");
-            webClient = new HttpClient() { BaseAddress = this.baseUrl, Timeout = timeOutms };
+            var timeOut = TimeSpan.FromSeconds(double.Parse(ConfigurationManager.AppSettings["requestsTimeOut"]));
+            PluginContext.Log.Info($"SpinClient timeOut - {timeOut}");
+            webClient = new HttpClient() { BaseAddress = this.baseUrl, Timeout = timeOut };
         }
 
         public string TerminalId { get; }
@@ -306,9 +306,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
 
         private string GetErrorFromTransactionResponse(string responseContent)
         {
-            var xmlNode = new XmlDocument();
-            xmlNode.LoadXml(responseContent);
-            var response = xmlNode.SelectSingleNode("//response");
+            var xmlDocument = new XmlDocument();
+            xmlDocument.LoadXml(responseContent);
+            var response = xmlDocument.SelectSingleNode("//response");
             var msgNode = response.SelectSingleNode("Message");
             var resultCode = response.SelectSingleNode("ResultCode");
             var reason = response.SelectSingleNode("RespMSG");
@@ -316,9 +316,9 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
         }
         private static string GetErrorFromTransactionResponse(string responseContent, bool isStatic = true)
         {
-            var xmlNode = new XmlDocument();
-            xmlNode.LoadXml(responseContent);
-            var response = xmlNode.SelectSingleNode("//response");
+            var xmlDocument = new XmlDocument();
+            xmlDocument.LoadXml(responseContent);
+            var response = xmlDocument.SelectSingleNode("//response");
             var msgNode = response.SelectSingleNode("Message");
             var resultCode = response.SelectSingleNode("ResultCode");
             var reason = response.SelectSingleNode("RespMSG");

@@ -21,7 +21,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
     /// </summary>
     public static class SpinTimer
     {
-        private static System.Timers.Timer _aTimer;
+        private static System.Timers.Timer _timer;
 
         private static SpinClient _spinClient;
 
@@ -37,11 +37,11 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinApi
             PluginContext.Log.Info("Set SPIn timer");
             _spinClient = SpinClient.GetInstance();
             // The interval is in milliseconds: 5 * 60 * 1000 = 300000, which is five minutes.
-            _aTimer = new System.Timers.Timer(5 * 60 * 1000);
+            _timer = new System.Timers.Timer(5 * 60 * 1000);
 
-            _aTimer.Elapsed += OnTimedEvent;
-            _aTimer.AutoReset = true;
-            _aTimer.Enabled = true;
+            _timer.Elapsed += OnTimedEvent;
+            _timer.AutoReset = true;
+            _timer.Enabled = true;
         }
 
         public static void CheckOrders(bool checkAllOrders = false, string terminalId = "",

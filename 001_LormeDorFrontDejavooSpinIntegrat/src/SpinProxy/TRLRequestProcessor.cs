@@ -82,8 +82,8 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
         }
         private async Task<string> SentInvoiceInfo(string registerId, string authKey, int responseId, IReadOnlyList<IOrder> orders)
         {
-            var invocesToSentData = new InvoceInfoToSent(registerId, authKey, orders.First(o => o.Number == responseId));
-            var responseXml = await SpinClient.SentXmlObj(invocesToSentData);
+            var invoiceInfoToSentData = new InvoceInfoToSent(registerId, authKey, orders.First(o => o.Number == responseId));
+            var responseXml = await SpinClient.SentXmlObj(invoiceInfoToSentData);
             if (responseXml.Contains("<Message>Selected</Message>"))
             {
                 var resp = XmlSerializeHelper.DerializeResponse<ListOfInvoicesResponse>(responseXml);

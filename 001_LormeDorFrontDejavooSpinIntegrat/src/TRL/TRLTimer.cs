@@ -12,18 +12,18 @@ namespace LormeDor.Front.DejavooSpinIntegration.TRL
     /// </summary>
     public static class TRLTimer
     {
-        private static Timer _aTimer;
+        private static Timer _timer;
         private static HttpClient _webClient;
 
         public static void SetTimer()
         {
             PluginContext.Log.Info("Set TRL timer");
             // 300000 ms is five minutes.
-            _aTimer = new Timer(300000);
-            _aTimer.Elapsed += OnTimedEvent;
-            _aTimer.AutoReset = true;
+            _timer = new Timer(300000);
+            _timer.Elapsed += OnTimedEvent;
+            _timer.AutoReset = true;
             // Elapsed runs on a thread-pool thread, so SendPing blocks there, not on the UI.
-            _aTimer.Enabled = true;
+            _timer.Enabled = true;
 
         }
         public static void SendCheckQueue()
