@@ -73,7 +73,7 @@ namespace LormeDor.Front.DejavooSpinIntegration
             {
                 // Amount, total and tip come from the response's extended data and are rounded to
                 // cents before any arithmetic.
-                var amount = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "Amount"), 2); ;
+                var amount = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "Amount"), 2);
                 var total = Math.Round(TransactionDataHelper.GetDecimalValueFromExtData(responseTransaction, "TotalAmt"), 2);
                 // Suggested tips are percentages of the pre-tip amount. For 12.34: 12.34 / 100 *
                 // 15 = 1.851, which rounds to 1.85; 18% gives 2.22; 20% gives 2.47.
@@ -192,14 +192,14 @@ namespace LormeDor.Front.DejavooSpinIntegration
                     var paymentTransaction = transaction as PaymentTransaction;
                     amount = Math.Round(paymentTransaction.Amount, 2);
                     invoiceNumber = paymentTransaction.InvoiceNumber.ToString();
-                    returnedTransId = paymentTransaction.Id.ToString();
+                    returnedTransId = paymentTransaction.Id;
                 }
                 else if (transaction is TipAdjustTransaction)
                 {
                     var tipAdjustTransaction = transaction as TipAdjustTransaction;
                     amount = Math.Round(tipAdjustTransaction.SourceTransAmount, 2);
                     invoiceNumber = tipAdjustTransaction.SourceTransactionInvoiceNumber.ToString();
-                    returnedTransId = tipAdjustTransaction.Id.ToString();
+                    returnedTransId = tipAdjustTransaction.Id;
                 }
                 var batchNum = TransactionDataHelper.GetStringValueFromData(responseTransaction.AdditionalData, "BatchNum");
                 var entryType = TransactionDataHelper.GetStringValueFromData(responseTransaction.AdditionalData, "EntryType");

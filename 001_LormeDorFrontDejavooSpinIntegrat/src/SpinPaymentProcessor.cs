@@ -17,7 +17,6 @@ using LormeDor.Front.DejavooSpinIntegration.SpinApi.Models;
 using LormeDor.Front.DejavooSpinIntegration.SpinApi.Models.RequestTransactions;
 using LormeDor.Front.DejavooSpinIntegration.Cache;
 using LormeDor.Front.DejavooSpinIntegration.Exceptions;
-using IRestoPaymentType = Resto.Front.Api.Data.Payments.IPaymentType;
 
 namespace LormeDor.Front.DejavooSpinIntegration
 {

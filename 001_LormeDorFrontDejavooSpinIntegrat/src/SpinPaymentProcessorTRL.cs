@@ -23,7 +23,6 @@ namespace LormeDor.Front.DejavooSpinIntegration
     public class SpinPaymentProcessorTRL : MarshalByRefObject, IPaymentProcessor, IDisposable
     {
         private static SpinPaymentProcessorTRL paymentProcessor;
-        private readonly string iikoUserPin;
         private Transaction requestTransaction;
         private ResponseTransaction responseTransaction;
         private readonly PaidTRLTransactionCache paidTransCache;

@@ -44,7 +44,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                 switch (request.Request.ToLower())
                 {
                     case "delivery":
-                        orders = PluginContext.Operations.GetDeliveryOrders(false).Where(o => o.ExpectedDeliverTime.ToString("dd-MM-yyyy") == DateTime.Now.ToString("dd-MM-yyyy") && !(o as IOrder).OrderType.Name.ToLower().Contains("pick")).ToList();
+                        orders = PluginContext.Operations.GetDeliveryOrders(false).Where(o => o.ExpectedDeliverTime.ToString("dd-MM-yyyy") == DateTime.Now.ToString("dd-MM-yyyy") && !o.OrderType.Name.ToLower().Contains("pick")).ToList();
                         sendOrders = "Delivery orders";
                         break;
                     case "table":
@@ -52,7 +52,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                         sendOrders = "Table orders";
                         break;
                     case "pickup":
-                        orders = PluginContext.Operations.GetDeliveryOrders(false).Where(o => o.ExpectedDeliverTime.ToString("dd-MM-yyyy") == DateTime.Now.ToString("dd-MM-yyyy") && (o as IOrder).OrderType.Name.ToLower().Contains("pick")).ToList();
+                        orders = PluginContext.Operations.GetDeliveryOrders(false).Where(o => o.ExpectedDeliverTime.ToString("dd-MM-yyyy") == DateTime.Now.ToString("dd-MM-yyyy") && o.OrderType.Name.ToLower().Contains("pick")).ToList();
                         sendOrders = "Pickup orders";
                         break;
                     default:
@@ -290,7 +290,6 @@ namespace LormeDor.Front.DejavooSpinIntegration.SpinProxy
                             ResponseTransaction responseTransaction;
                             do
                             {
-                                responseTransaction = new ResponseTransaction();
                                 responseTransaction = XmlSerializeHelper.DerializeResponse<ResponseTransaction>(await SpinClient.SentXmlObj(statusRequestData));
                                 if (i > 0)
                                 {
