@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using TransactionRequestListener.Cache;
 using TransactionRequestListener.SPinClient;
 using TransactionRequestListener.SPinClient.DTOs;
@@ -26,7 +25,7 @@ namespace TransactionRequestListener.Controllers
                 if (terminal != null)
                 {
                     terminal.AuthKey = request.AuthKey;
-                    var transManClient = new SpinClient(terminal.Url);
+                    var spinClient = new SpinClient(terminal.Url);
                     var tranReq = new ModelTranReq()
                     {
                         RegisterId = terminal.RegisterId,
@@ -35,7 +34,7 @@ namespace TransactionRequestListener.Controllers
                         Request = terminal.OrderType
                     };
 
-                    transManClient.SentToFrontPlugin(tranReq, "/trl/update");
+                    spinClient.SentToFrontPlugin(tranReq, "/trl/update");
                 }
                 else Spin.Write("Can't find terminal in web.Config");
             }
