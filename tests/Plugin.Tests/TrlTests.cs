@@ -44,7 +44,7 @@ namespace Plugin.Tests
 
         private void StartListener()
         {
-            var dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../002_TransactionRequestListener/bin/Debug/net10.0"));
+            var dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../TransactionRequestListener/bin/Debug/net10.0"));
             listener = new Process
             {
                 StartInfo = new ProcessStartInfo("dotnet", $"TransactionRequestListener.dll --CacheFile {Path.GetTempFileName()} --LogFile \"\"")
