@@ -180,6 +180,12 @@ namespace Plugin.Tests
             Assert.Contains("<TPN>T201</TPN>", spinLog.ToString());
             Assert.Equal(DeliveryStatus.DELIVERED, order.DeliveryStatus);
             Assert.Equal(12m, order.PaymentItems.Single().Sum);
+
+            // The stand-in's batch holds this sale with its 2 dollar tip; the cache must hold it without the tip.
+            host.Execute("session");
+            host.Execute("zreport");
+            Assert.Contains("Batch settlement executed successfuly (T201)", output.ToString());
+            Assert.DoesNotContain("SpinTerminal: T201", output.ToString());
         }
 
         [Fact]

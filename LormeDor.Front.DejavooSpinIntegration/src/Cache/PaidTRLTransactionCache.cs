@@ -77,7 +77,7 @@ namespace LormeDor.Front.DejavooSpinIntegration.Cache
                                          TransactionId = transaction.Id,
                                          OrderNumber = transaction.InvoiceNumber,
                                          OrderId = orderId,
-                                         Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "TotalAmt"),
+                                         Amount = SpinApi.TransactionDataHelper.GetDecimalValueFromExtData(transaction, "Amount"),
                                          LastFourPanDigits = SpinApi.TransactionDataHelper.GetStringValueFromData(transaction.AdditionalData, "AcntLast4")
                                      });
 
